@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using torneTec.Veos.Applications.VeosSimConsole.Internal;
+using torneTec.Veos.Applications.VeosSimConsole.Properties;
 using torneTec.Veos.Libraries.CliCore;
 using torneTec.Veos.Libraries.VeosCore.Exceptions;
 
@@ -63,6 +64,8 @@ namespace torneTec.Veos.Applications.VeosSimConsole
                         "Could not load OSA file, because no OSA file was specified")
                     .DocumentExitCode(ExitCodeOsaFileNotFound,
                         "Could not load OSA file, because the OSA file does not exist");
+
+                new SafeUserCheck().ExecuteIfRoot(() => throw new VeosCoreException(Resources.ShouldNotRunAsRootUser));
 
                 // The handler's return value becomes the process exit code.
                 return applicationProperties.Commands.Execute(args);

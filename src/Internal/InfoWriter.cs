@@ -41,11 +41,11 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
                 propertyFilter = WildcardToRegex(options.Property);
             }
 
-            // When no format is given, a filtered query defaults to bare values (Kvp) and an
+            // When no format is given, a filtered query defaults to bare values (Value) and an
             // unfiltered one defaults to labelled text.
-            if (options.Format == Format.None)
+            if (options.Format == Format.Default)
             {
-                options.Format = propertyFilterSet ? Format.Kvp : Format.Text;
+                options.Format = propertyFilterSet ? Format.Value : Format.Text;
             }
         }
 

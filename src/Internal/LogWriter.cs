@@ -48,7 +48,7 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
         {
             // The name is matched case-insensitively against the file name only, not the server
             // path.
-            var file = connectResult.Files.FirstOrDefault(file => string.Equals(Path.GetFileName(file.FullServerFilePath), options.LogFileName, StringComparison.OrdinalIgnoreCase)) ?? throw new InvalidOperationException(Resources.Program_CouldNotFindLogFile);
+            var file = connectResult.Files.FirstOrDefault(file => string.Equals(Path.GetFileName(file.FullServerFilePath), options.LogFileName, StringComparison.OrdinalIgnoreCase)) ?? throw new InvalidOperationException(string.Format(Resources.Program_CouldNotFindLogFile, options.LogFileName));
 
             var host = veosAccess.EndPoint.IpAddress.ToString();
             var port = file.Port;

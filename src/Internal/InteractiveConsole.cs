@@ -5,6 +5,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace torneTec.Veos.Applications.VeosSimConsole.Internal
@@ -71,6 +72,23 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
             }
 
             WriteInfoParagraph("Press F1 for help.");
+
+            // A Unix terminal sends Ctrl+4 as its quit character, which arrives as SIGQUIT, not as
+            // a key.
+            using var controlFour = OperatingSystem.IsWindows()
+                ? null
+                : PosixSignalRegistration.Create(PosixSignal.SIGQUIT, context =>
+                {
+                    context.Cancel = true;
+                    try
+                    {
+                        ToggleAccelerationFactor();
+                    }
+                    catch (Exception ex)
+                    {
+                        WriteErrorParagraph("Error: " + ex.Message);
+                    }
+                });
 
             while (true)
             {

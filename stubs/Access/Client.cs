@@ -140,14 +140,15 @@ namespace torneTec.Common.ProductApis.VeosSimulationAccess
         }
 
         /// <summary>
-        /// Starts the stand-in simulator (this assembly) in the background for the address.
+        /// Starts the stand-in simulator (this assembly) in the background for the address, in a
+        /// session of its own so that the terminal's signals to the client do not reach it.
         /// </summary>
         public static void StartSimulator(IPAddress address)
         {
             var assembly = typeof(Protocol).Assembly.Location;
-            var startInfo = new ProcessStartInfo("dotnet")
+            var startInfo = new ProcessStartInfo("setsid")
             {
-                ArgumentList = { assembly, address.ToString() },
+                ArgumentList = { "dotnet", assembly, address.ToString() },
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,

@@ -312,9 +312,10 @@ namespace torneTec.Common.ProductApis.VeosSimulationAccess.Simulation
     }
 
     /// <summary>
-    /// An application as read from an OSA file; the simulator fills the ids, hashes and path.
+    /// What an OSA file tells of its application and of each process; the simulator fills the ids
+    /// and hashes.
     /// </summary>
-    internal sealed class ExecutableApplication : IExecutableApplication
+    internal abstract class OsaEntry
     {
         public int Id { get; set; }
 
@@ -327,7 +328,10 @@ namespace torneTec.Common.ProductApis.VeosSimulationAccess.Simulation
         public DateTime BuildTime { get; set; }
 
         public string Hash { get; set; } = string.Empty;
+    }
 
+    internal sealed class ExecutableApplication : OsaEntry, IExecutableApplication
+    {
         public string FilePath { get; set; } = string.Empty;
 
         public List<ApplicationProcess> Processes { get; set; } = new();
@@ -335,20 +339,8 @@ namespace torneTec.Common.ProductApis.VeosSimulationAccess.Simulation
         IEnumerable<IApplicationProcess> IExecutableApplication.ApplicationProcesses => Processes;
     }
 
-    internal sealed class ApplicationProcess : IApplicationProcess
+    internal sealed class ApplicationProcess : OsaEntry, IApplicationProcess
     {
-        public int Id { get; set; }
-
-        public string Name { get; set; } = string.Empty;
-
-        public string Author { get; set; } = string.Empty;
-
-        public string Description { get; set; } = string.Empty;
-
-        public DateTime BuildTime { get; set; }
-
-        public string Hash { get; set; } = string.Empty;
-
         public int ApplicationId { get; set; }
 
         public string NormalizedName { get; set; } = string.Empty;

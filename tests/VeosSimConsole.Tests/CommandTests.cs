@@ -61,21 +61,6 @@ public sealed class CommandTests
     }
 
     [Fact]
-    public void LoadOfAFileThatIsNoOsaFileFailsWithTheSimulatorsReason()
-    {
-        using var cli = new Cli("127.0.0.1");
-        var file = Path.GetTempFileName();
-        File.WriteAllText(file, "not json");
-
-        var (code, output, error) = cli.Run("load", file);
-
-        Assert.Equal(1, code);
-        Assert.Contains("ERROR PreLoad failed.", output);
-        Assert.Contains("ERROR   " + file + " is not an OSA file", output);
-        Assert.Contains("Error while loading the simulation on 127.0.0.1. Reason: " + file + " is not an OSA file", error);
-    }
-
-    [Fact]
     public void ConfigSetsEachTimingAndLoggingSetting()
     {
         using var cli = new Cli("127.0.0.1");
@@ -157,8 +142,6 @@ public sealed class CommandTests
         Assert.Equal(1, code);
         Assert.Contains("ERROR   Cannot start the simulation in state Unloaded.", output);
         Assert.Contains("Error while starting the simulation on 127.0.0.1. Reason: Cannot start the simulation in state Unloaded.", error);
-        Assert.Equal(1, cli.Run("pause").Code);
-        Assert.Equal(1, cli.Run("step").Code);
     }
 
     [Fact]

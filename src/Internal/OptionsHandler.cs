@@ -308,6 +308,13 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
                     timeout = callOptions.Deadline.Value - DateTime.UtcNow;
                 }
 
+                // WaitOne takes at most int.MaxValue milliseconds (about 24.8 days); a later
+                // deadline, such as that of "max", waits without limit.
+                if (timeout.TotalMilliseconds > int.MaxValue)
+                {
+                    timeout = Timeout.InfiniteTimeSpan;
+                }
+
                 // When the deadline has passed, this returns without waiting and without throwing,
                 // so the command still reports success even though the event may not have arrived.
                 if ((timeout != Timeout.InfiniteTimeSpan) &&

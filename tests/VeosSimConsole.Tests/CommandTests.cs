@@ -232,7 +232,7 @@ public sealed class CommandTests
     public void TimeoutIsParsedAndItsDeadlineEndsAWait()
     {
         using var cli = new Cli("127.0.0.1");
-        cli.Out("load", Cli.ExampleOsa);
+        cli.Out("load", Cli.ExampleOsa, "-t", "max");
 
         var badValue = cli.Run("info", "-t", "soon");
         var passed = cli.Run("start", "--blocking", "-t", "1s");

@@ -239,10 +239,20 @@ internal sealed class Simulator(IPAddress address)
         }
     }
 
-    private bool Fits(string op, SimulationState target, params SimulationState[] from) =>
-        state != target && (from.Contains(state)
-            ? true
-            : throw new InvalidOperationException($"Cannot {op.ToLowerInvariant()} the simulation in state {state}."));
+    private bool Fits(string op, SimulationState target, params SimulationState[] from)
+    {
+        if (state == target)
+        {
+            return false;
+        }
+
+        if (!from.Contains(state))
+        {
+            throw new InvalidOperationException($"Cannot {op.ToLowerInvariant()} the simulation in state {state}.");
+        }
+
+        return true;
+    }
 
     private void PreLoad(string osaFilePath)
     {

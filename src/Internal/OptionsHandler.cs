@@ -179,6 +179,9 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
                     messageWriter = new MessageWriter(_veosAccessFactory, options.MinLogLevel);
                 }
 
+                // The outer using also disposes the writer when resolving the host or connecting
+                // fails.
+                using (messageWriter)
                 using (var veosAccess = _veosAccessFactory.CreateVeosAccess(GetIpAddressFor(opts.Host)))
                 {
                     var connectResult = veosAccess.Connect(callOptions);
@@ -303,8 +306,8 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
                 if (callOptions.Deadline.HasValue)
                 {
                     // A deadline already in the past gives a negative span, which the check below
-                    // treats as "return at once" rather than passing it to WaitOne, where a
-                    // negative value other than infinite would throw.
+                    // turns into zero rather than passing it to WaitOne, where a negative value
+                    // other than infinite would throw.
                     timeout = callOptions.Deadline.Value - DateTime.UtcNow;
                 }
 
@@ -315,12 +318,12 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
                     timeout = Timeout.InfiniteTimeSpan;
                 }
 
-                // When the deadline has passed, this returns without waiting and without throwing,
-                // so the command still reports success even though the event may not have arrived.
+                // When the deadline has passed, the event is only checked without waiting; if it
+                // has not arrived, the deadline is reported below.
                 if ((timeout != Timeout.InfiniteTimeSpan) &&
                     (timeout < TimeSpan.Zero))
                 {
-                    return;
+                    timeout = TimeSpan.Zero;
                 }
 
                 // The event is an AutoResetEvent created unset, so a Set that happens between

@@ -35,9 +35,9 @@ namespace torneTec.Veos.Applications.VeosSimConsole
         /// </summary>
         private static bool CurrentUserIsRoot()
         {
-            // UID has to equal exactly "0"; if it is unset or blank the user is not treated as
-            // root.
-            return CompareEnvironmentVariable("UID", "0");
+            // The process's effective user id is asked, not the UID variable, which shells do not
+            // export and a user can set.
+            return Environment.IsPrivilegedProcess;
         }
 
         /// <summary>

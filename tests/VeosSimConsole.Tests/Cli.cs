@@ -37,6 +37,12 @@ internal sealed class Cli : IDisposable
 
     public Dictionary<string, string> Environment { get; } = new();
 
+    /// <summary>
+    /// Whether a test run as root starts the console as root too; else it runs as an ordinary
+    /// user (a user namespace's nobody), since the console refuses root.
+    /// </summary>
+    public bool AsRoot { get; set; }
+
     public (int Code, string Out, string Err) Run(params string[] args)
     {
         using var process = Start(Info("veos-sim", args));
@@ -104,12 +110,19 @@ internal sealed class Cli : IDisposable
 
     private ProcessStartInfo Info(string program, params string[] args)
     {
-        var info = new ProcessStartInfo(program.StartsWith("veos") ? "dotnet" : program)
+        var file = program.StartsWith("veos") ? "dotnet" : program;
+        var info = new ProcessStartInfo(System.Environment.IsPrivilegedProcess && !AsRoot ? "unshare" : file)
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
+        if (info.FileName == "unshare")
+        {
+            info.ArgumentList.Add("--user");
+            info.ArgumentList.Add(file);
+        }
+
         if (program.StartsWith("veos"))
         {
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program + ".dll"));

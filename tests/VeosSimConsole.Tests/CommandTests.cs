@@ -293,9 +293,19 @@ public sealed class CommandTests
     }
 
     [Fact]
-    public void RunningThroughSudoEndsWithTheRootMessage()
+    public void RunningAsRootOrThroughSudoEndsWithTheRootMessage()
     {
         using var cli = new Cli();
+        if (System.Environment.IsPrivilegedProcess)
+        {
+            cli.AsRoot = true;
+            var root = cli.Run("info");
+            cli.AsRoot = false;
+
+            Assert.Equal(1, root.Code);
+            Assert.Equal("Could not run VEOS Simulator. Reason: This application shows cannot be run as \"root\" user.", root.Err.Trim());
+        }
+
         foreach (var name in new[] { "SUDO_UID", "SUDO_GID", "SUDO_COMMAND", "SUDO_USER" })
         {
             cli.Environment[name] = "0";

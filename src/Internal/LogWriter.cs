@@ -60,19 +60,25 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
             ftpClient.Connect();
 
             // Downloaded to a temp file first, then copied raw to standard output, so the bytes
-            // are printed unchanged.
+            // are printed unchanged; the temp file is deleted afterwards, whatever the outcome.
             var tempFile = Path.GetTempFileName();
-
-            var downloadResult = ftpClient.DownloadFile(tempFile, file.RelativeServerFilePath);
-            if (downloadResult != FtpStatus.Success)
+            try
             {
-                throw new VeosCoreException("Could not download file.");
+                var downloadResult = ftpClient.DownloadFile(tempFile, file.RelativeServerFilePath);
+                if (downloadResult != FtpStatus.Success)
+                {
+                    throw new VeosCoreException("Could not download file.");
+                }
+
+                using var fileStream = new FileStream(tempFile, FileMode.Open, FileAccess.Read);
+                using var consoleStream = Console.OpenStandardOutput();
+
+                fileStream.CopyTo(consoleStream);
             }
-
-            using var fileStream = new FileStream(tempFile, FileMode.Open, FileAccess.Read);
-            using var consoleStream = Console.OpenStandardOutput();
-
-            fileStream.CopyTo(consoleStream);
+            finally
+            {
+                File.Delete(tempFile);
+            }
         }
     }
 }

@@ -389,10 +389,11 @@ namespace torneTec.Veos.Applications.VeosSimConsole
         /// </summary>
         public static int Shutdown(ShutdownOptions options)
         {
-            // The hidden shutdown verb forwards to down with only the force flag; the host and
-            // debug options are not copied, so the default host is used.
+            // The hidden shutdown verb forwards to down with its host, debug and force options.
             var downOptions = new DownOptions
             {
+                Host = options.Host,
+                DebugExceptions = options.DebugExceptions,
                 Force = options.Force
             };
             return Down(downOptions);

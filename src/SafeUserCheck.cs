@@ -22,7 +22,7 @@ namespace torneTec.Veos.Applications.VeosSimConsole
             }
 
             // Either UID 0 or a complete set of sudo variables counts as root.
-            if (!CurrentUserIsRoot() && !CurrentUserIsSubtitutedRoot())
+            if (!CurrentUserIsRoot() && !CurrentUserIsSubstitutedRoot())
             {
                 return;
             }
@@ -41,9 +41,9 @@ namespace torneTec.Veos.Applications.VeosSimConsole
         }
 
         /// <summary>
-        /// Return whether the current executing user is a by sudo subtituted root or not.
+        /// Return whether the current executing user is a by sudo substituted root or not.
         /// </summary>
-        private static bool CurrentUserIsSubtitutedRoot()
+        private static bool CurrentUserIsSubstitutedRoot()
         {
             // All four sudo variables have to be present, and their values are not checked.
             return HasAllEnvironmentVariables("SUDO_UID", "SUDO_GID", "SUDO_COMMAND", "SUDO_USER");

@@ -73,26 +73,26 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
 
         private List<int> CalculateMaxColumnLengths()
         {
-            List<int> columnMaxLenghts = new();
+            List<int> columnMaxLengths = new();
             foreach (IReadOnlyList<string> row in rows)
             {
                 for (int columnIdx = 0; columnIdx < row.Count; columnIdx++)
                 {
-                    int cellLenght = row[columnIdx].Length;
+                    int cellLength = row[columnIdx].Length;
                     // The first time a column index is seen, that cell's length starts its
                     // maximum.
-                    if (columnMaxLenghts.Count < columnIdx + 1)
+                    if (columnMaxLengths.Count < columnIdx + 1)
                     {
-                        columnMaxLenghts.Add(cellLenght);
+                        columnMaxLengths.Add(cellLength);
                     }
-                    else if (columnMaxLenghts[columnIdx] < cellLenght)
+                    else if (columnMaxLengths[columnIdx] < cellLength)
                     {
-                        columnMaxLenghts[columnIdx] = cellLenght;
+                        columnMaxLengths[columnIdx] = cellLength;
                     }
                 }
             }
 
-            return columnMaxLenghts;
+            return columnMaxLengths;
         }
     }
 }

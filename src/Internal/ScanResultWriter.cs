@@ -34,22 +34,22 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
                 return;
             }
 
-            var writer = new AsciiTable();
+            var table = new AsciiTable();
 
             // The first row serves as the table header; each endpoint then adds one row in the
             // order the scan returned them.
-            writer.AddRow("Host Name", "IP Address", "Version", "Installation Root");
+            table.AddRow("Host Name", "IP Address", "Version", "Installation Root");
 
             foreach (var endpoint in endpoints)
             {
-                writer.AddRow(
+                table.AddRow(
                     endpoint.HostName,
                     endpoint.IpAddress.ToString(),
                     endpoint.Version.ToString(),
                     endpoint.InstallationPath);
             }
 
-            Console.Write(writer.GetFormattedOutput());
+            Console.Write(table.GetFormattedOutput());
         }
 
         #endregion

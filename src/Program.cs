@@ -12,10 +12,10 @@ namespace torneTec.Veos.Applications.VeosSimConsole
     /// </summary>
     internal static class Program
     {
-        private const byte ExitCodeError = 1;
-        private const byte ExitCodeSuccess = 0;
-        private const byte ExitCodeMissingOsaFile = 2;
-        private const byte ExitCodeOsaFileNotFound = 3;
+        internal const byte ExitCodeError = 1;
+        internal const byte ExitCodeSuccess = 0;
+        internal const byte ExitCodeMissingOsaFile = 2;
+        internal const byte ExitCodeOsaFileNotFound = 3;
 
         private static int Main(string[] args)
         {

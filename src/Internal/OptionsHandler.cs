@@ -51,13 +51,13 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
                 if (string.IsNullOrWhiteSpace(options.OsaFilePath))
                 {
                     Console.Error.WriteLine(Resources.Program_MissingOsaFilePath);
-                    return 2;
+                    return Program.ExitCodeMissingOsaFile;
                 }
 
                 if (!System.IO.File.Exists(options.OsaFilePath))
                 {
                     Console.Error.WriteLine(Resources.Program_OsaFileUnknown, options.OsaFilePath);
-                    return 3;
+                    return Program.ExitCodeOsaFileNotFound;
                 }
             }
 
@@ -206,7 +206,7 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
             {
                 var callOptions = CreateCallOptions(options);
                 action(options, callOptions);
-                return 0;
+                return Program.ExitCodeSuccess;
             }
             catch (Exception exception)
             {
@@ -219,7 +219,7 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
                 }
 
                 Console.Error.WriteLine($"Error while {context} on {options.Host}. Reason: {reason}");
-                return 1;
+                return Program.ExitCodeError;
             }
         }
 

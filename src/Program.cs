@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Text;
+using torneTec.Common.ProductApis.VeosSimulationAccess;
 using torneTec.Veos.Applications.VeosSimConsole.Internal;
 using torneTec.Veos.Applications.VeosSimConsole.Properties;
 using torneTec.Veos.Libraries.CliCore;
@@ -27,16 +29,14 @@ namespace torneTec.Veos.Applications.VeosSimConsole
                 // The invariant culture makes numbers parse and print with '.' as the decimal
                 // separator on every OS locale. Without it, times and acceleration factors could
                 // be read or shown differently.
-                System.Globalization.CultureInfo.DefaultThreadCurrentCulture =
-                    System.Globalization.CultureInfo.InvariantCulture;
+                CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
 
                 InheritedProcessEnvironment processEnvironment = new();
                 RuntimeApplicationPropertyFactory propertyFactory = new(processEnvironment);
                 ICommandLineApplicationProperties applicationProperties =
                     propertyFactory.GetPropertiesOfProcess(null);
 
-                OptionsHandler optionsHandler = new(torneTec.Common.ProductApis.VeosSimulationAccess
-                    .VeosAccessFactory.Instance);
+                OptionsHandler optionsHandler = new(VeosAccessFactory.Instance);
                 InteractiveConsole interactiveConsole = new();
 
                 // This must be set before Execute so that arguments read from a response file are

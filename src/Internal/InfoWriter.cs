@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using torneTec.Common.ProductApis.VeosSimulationAccess;
+using torneTec.Common.ProductApis.VeosSimulationAccess.Simulation;
 
 namespace torneTec.Veos.Applications.VeosSimConsole.Internal
 {
@@ -98,8 +99,7 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
 
         private void AppendConfig()
         {
-            torneTec.Common.ProductApis.VeosSimulationAccess.Simulation.ISimulationSettings
-                simSettings = veosAccess.Simulation.SimulationSettings;
+            ISimulationSettings simSettings = veosAccess.Simulation.SimulationSettings;
             AppendEntry(() => simSettings.PauseTime, nameof(PropertyKeys.Config),
                 nameof(PropertyKeys.PauseTime));
             AppendEntry(() => simSettings.StopTime, nameof(PropertyKeys.Config),
@@ -120,8 +120,7 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
 
         private void AppendApplication()
         {
-            torneTec.Common.ProductApis.VeosSimulationAccess.Simulation.IExecutableApplication
-                executableApplication = connectResult.ExecutableApplication;
+            IExecutableApplication executableApplication = connectResult.ExecutableApplication;
             // Without a loaded application, no Application_ keys are written.
             if (executableApplication == null)
             {
@@ -142,9 +141,7 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
                 nameof(PropertyKeys.Hash));
             AppendEntry(() => executableApplication.FilePath, nameof(PropertyKeys.Application),
                 nameof(PropertyKeys.FilePath));
-            foreach (torneTec.Common.ProductApis.VeosSimulationAccess.Simulation.
-                         IApplicationProcess applicationProcess in executableApplication
-                             .ApplicationProcesses)
+            foreach (IApplicationProcess applicationProcess in executableApplication.ApplicationProcesses)
             {
                 // Process keys have the form Application_<NormalizedName>_<Field>, so a filter can
                 // select a single process.

@@ -54,10 +54,9 @@ namespace torneTec.Veos.Applications.VeosSimConsole
         /// </summary>
         private static bool CompareEnvironmentVariable(string name, string value)
         {
-            var comparer = StringComparer.InvariantCulture;
             var envValue = Environment.GetEnvironmentVariable(name);
 
-            return !string.IsNullOrWhiteSpace(envValue) && comparer.Equals(value, envValue);
+            return !string.IsNullOrWhiteSpace(envValue) && StringComparer.InvariantCulture.Equals(value, envValue);
         }
 
         /// <summary>

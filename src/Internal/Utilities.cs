@@ -37,9 +37,7 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
             var tempFolder = Path.GetTempPath();
             // The file is named per user in the temp folder and always appended to, so earlier
             // startup errors are kept.
-            var logFilePath = Path.Combine(tempFolder, Environment.UserName + ".veos-sim.startuperror.log");
-
-            return logFilePath;
+            return Path.Combine(tempFolder, Environment.UserName + ".veos-sim.startuperror.log");
         }
     }
 }

@@ -133,9 +133,8 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
                 couldNotFindIpAddress = true;
             }
 
-            // The non-short-circuit | is harmless here because both operands are already evaluated
-            // booleans; either a lookup failure or an empty address list ends in the same error.
-            if ((ipAddress is null) |
+            // Either a lookup failure or an empty address list ends in the same error.
+            if ((ipAddress is null) ||
                 couldNotFindIpAddress)
             {
                 throw new VeosAccessException("Could not find IP address for the following host name: " + address + ".");
@@ -233,7 +232,7 @@ namespace torneTec.Veos.Applications.VeosSimConsole.Internal
         {
             // When both flags are set, the setting is left unchanged and only an error is printed;
             // the command still returns 0.
-            if (shouldEnable & shouldDisable)
+            if (shouldEnable && shouldDisable)
             {
                 Console.Error.WriteLine($"--enable-{option} and --disable-{option} are not allowed together.");
                 return;
